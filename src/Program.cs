@@ -36,7 +36,7 @@ namespace ThisAmericanLife
                 // Open the output file that will contain the concatenated chunks
                 Console.WriteLine("Opening output file " + outputFileName);
                 // The output file is created before any chunk is known, so an empty playlist still
-                // leaves an empty file behind and reports "Done.".
+                // leaves an empty file behind, then ends in an error.
                 using (var destStream = new FileStream(outputFileName, FileMode.Create, FileAccess.Write))
                 {
                     // Parse the descriptor file to identify each chunk.
@@ -82,6 +82,10 @@ namespace ThisAmericanLife
                             DownloadTo(streamPart + chunkSources[i], destStream);
                         }
                         Console.WriteLine();
+                    }
+                    else
+                    {
+                        throw new InvalidDataException("The stream descriptor lists no chunks.");
                     }
                 }
 

@@ -101,13 +101,14 @@ namespace ThisAmericanLife.Tests
         }
 
         [Fact]
-        public void EmptyPlaylistLeavesEmptyFile()
+        public void EmptyPlaylistIsAnError()
         {
             StartStub();
             WriteShow("9", "#EXTM3U\n#EXT-X-ENDLIST\n");
-            var (code, _) = Run("9", "empty.mp3");
-            Assert.Equal(0, code);
-            Assert.Equal(0, new FileInfo(Path.Combine(root, "empty.mp3")).Length);
+            var (code, output) = Run("9", "empty.mp3");
+            Assert.Equal(2, code);
+            Assert.Contains("\nERROR: ", output);
+            Assert.DoesNotContain("Done.", output);
         }
     }
 }
